@@ -133,11 +133,9 @@ namespace NORROREX.Library
         /// <returns>Pixel value</returns>
         public int GetPixel(int x, int y)
         {
-            // Only the upper bounds are tested here; a negative index that falls outside the array
-            // makes the array access throw.
-            if (x >= mWidth)
+            if (x < 0 || x >= mWidth)
                 throw new ArgumentOutOfRangeException("x");
-            if (y >= mHeight)
+            if (y < 0 || y >= mHeight)
                 throw new ArgumentOutOfRangeException("y");
 
             // Rows are mStride ints apart, and mStride equals mWidth, so (3, 2) on a 512-wide
@@ -165,9 +163,9 @@ namespace NORROREX.Library
         /// <param name="color">Color to set</param>
         public void SetPixel(int x, int y, Color color)
         {
-            if (x >= mWidth)
+            if (x < 0 || x >= mWidth)
                 throw new ArgumentOutOfRangeException("x");
-            if (y >= mHeight)
+            if (y < 0 || y >= mHeight)
                 throw new ArgumentOutOfRangeException("y");
 
             mBuffer[y * mStride + x] = PixelFromColor(color);

@@ -1,5 +1,15 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Reflection;
+
 namespace NORROREX.Library
 {
+    public interface IObservableCollection<T> : IList<T>, INotifyCollectionChanged, INotifyPropertyChanged
+    {
+    }
+
+    public delegate T CreateUiPresenter<T>(PropertyInfo info);
+
     public interface INotifyCollectionChanged
     {
         event NotifyCollectionChangedEventHandler CollectionChanged;

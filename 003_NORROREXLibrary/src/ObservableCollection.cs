@@ -151,7 +151,12 @@ namespace NORROREX.Library
         }
         public void RemoveAt(int index)
         {
-            Remove(InnerCollection[index]);
+            CheckReentrancy();
+            T item = InnerCollection[index];
+            InnerCollection.RemoveAt(index);
+            OnPropertyChanged(CountString);
+            OnPropertyChanged(IndexerName);
+            OnCollectionChanged(NotifyCollectionChangedAction.Remove, item, index);
         }
         public T this[int index]
         {
