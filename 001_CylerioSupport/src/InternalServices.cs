@@ -175,7 +175,7 @@ namespace Cylerio.Support
             state = null;
         }
 
-        public bool IsActivated { get { return true; } }
+        public bool IsActivated { get { return GetState("LicenseData", "0").ToString() != "0"; } }
 
         public void CheckUpdates(bool verboseNotification)
         {           
@@ -289,6 +289,10 @@ namespace Cylerio.Support
         {
             if (!IsActivated)
                 return;
+
+            Cylerio.Support.api.CheckActivation api = new Cylerio.Support.api.CheckActivation();
+            api.IsOrderValidCompleted += new IsOrderValidCompletedEventHandler(api_IsOrderValidCompleted);
+            api.IsOrderValidAsync(long.Parse(GetState("LicenseData", "0").ToString()));
         }
 
         void api_IsOrderValidCompleted(object sender, Cylerio.Support.api.IsOrderValidCompletedEventArgs e)
