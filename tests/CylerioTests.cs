@@ -69,6 +69,7 @@ namespace ProofsAndAlgorithms.Tests
         }
     }
 
+    [Collection("Cylerio")]
     public class CylerioTests : IDisposable
     {
         private readonly CylerioRun run = new CylerioRun();
@@ -137,6 +138,7 @@ namespace ProofsAndAlgorithms.Tests
     /// <summary>
     /// Answers, through WebRequest.DefaultWebProxy, the requests meant for the vendor's site.
     /// </summary>
+    [Collection("Cylerio")]
     public class VendorSiteTests : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
