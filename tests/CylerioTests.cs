@@ -8,6 +8,10 @@ using Cylerio.Support;
 using NORROREX.Library;
 using Xunit;
 
+// The tests change process-wide settings: WebRequest.DefaultWebProxy, ViewState.UseCompression,
+// Parallel.NumberOfParallelTasks.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ProofsAndAlgorithms.Tests
 {
     /// <summary>
@@ -35,30 +39,24 @@ namespace ProofsAndAlgorithms.Tests
             };
         }
 
-        /// <summary>
-        /// Waits for the background write of Settings\ViewState.bin to hold the key as done wants it.
-        /// </summary>
-        public object Saved(string key, Func<object, bool> done)
+        public string StateFile
         {
-            string file = Path.Combine(Folder, "Settings", "ViewState.bin");
+            get { return Path.Combine(Folder, "Settings", "ViewState.bin"); }
+        }
+
+        /// <summary>
+        /// Waits up to 20 seconds for what the background threads do.
+        /// </summary>
+        public static bool Eventually(Func<bool> condition)
+        {
             Stopwatch watch = Stopwatch.StartNew();
-            while (watch.Elapsed.TotalSeconds < 20)
+            while (!condition())
             {
-                try
-                {
-                    using (FileStream fs = File.OpenRead(file))
-                    {
-                        ViewState state = ViewState.Deserialize(fs);
-                        if (state.State.ContainsKey(key) && done(state.State[key]))
-                            return state.State[key];
-                    }
-                }
-                catch (Exception)
-                {
-                }
+                if (watch.Elapsed.TotalSeconds > 20)
+                    return false;
                 Thread.Sleep(50);
             }
-            throw new TimeoutException(key + " was not saved");
+            return true;
         }
 
         public void Dispose()
@@ -69,7 +67,6 @@ namespace ProofsAndAlgorithms.Tests
         }
     }
 
-    [Collection("Cylerio")]
     public class CylerioTests : IDisposable
     {
         private readonly CylerioRun run = new CylerioRun();
@@ -83,7 +80,8 @@ namespace ProofsAndAlgorithms.Tests
         public void SavedStateIsReadByTheNextRun()
         {
             run.NewApp().SetState("Zoom", 150);
-            run.Saved("Zoom", v => true);
+            Assert.True(CylerioRun.Eventually(() => File.Exists(run.StateFile) && new FileInfo(run.StateFile).Length > 0));
+            Thread.Sleep(200);
             Assert.Equal(150, run.NewApp().GetState("Zoom", 100));
         }
 
@@ -138,11 +136,11 @@ namespace ProofsAndAlgorithms.Tests
     /// <summary>
     /// Answers, through WebRequest.DefaultWebProxy, the requests meant for the vendor's site.
     /// </summary>
-    [Collection("Cylerio")]
     public class VendorSiteTests : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly IWebProxy savedProxy = WebRequest.DefaultWebProxy;
+        private readonly ManualResetEvent answered = new ManualResetEvent(false);
         private string update;
         private int requests;
 
@@ -167,6 +165,7 @@ namespace ProofsAndAlgorithms.Tests
                 byte[] data = Encoding.UTF8.GetBytes(known ? update : "");
                 context.Response.OutputStream.Write(data, 0, data.Length);
                 context.Response.Close();
+                answered.Set();
             }
         }
 
@@ -188,16 +187,23 @@ namespace ProofsAndAlgorithms.Tests
             using (CylerioRun run = new CylerioRun())
             {
                 update = UpdateXml("1.3.0");
-                run.NewApp().CheckUpdates(false);
-                Assert.Equal(new DateTime(2026, 11, 1), run.Saved("UpdateIgnoreDate", v => (DateTime)v != DateTime.MinValue));
+                CylerioApplication app = run.NewApp();
+                // The check's own default, set first, so that reading it here adds nothing.
+                app.SetState("UpdateIgnoreDate", DateTime.MinValue);
+                app.CheckUpdates(false);
+                Assert.True(CylerioRun.Eventually(() => (DateTime)app.GetState("UpdateIgnoreDate", DateTime.MinValue) != DateTime.MinValue));
+                Assert.Equal(new DateTime(2026, 11, 1), app.GetState("UpdateIgnoreDate", DateTime.MinValue));
             }
             using (CylerioRun run = new CylerioRun())
             {
                 update = UpdateXml("1.2.0");
-                run.NewApp().CheckUpdates(false);
-                run.Saved("UpdateIgnoreDate", v => true);
-                Thread.Sleep(500);
-                Assert.Equal(DateTime.MinValue, run.Saved("UpdateIgnoreDate", v => true));
+                answered.Reset();
+                CylerioApplication app = run.NewApp();
+                app.SetState("UpdateIgnoreDate", DateTime.MinValue);
+                app.CheckUpdates(false);
+                Assert.True(answered.WaitOne(20000));
+                Thread.Sleep(1000);
+                Assert.Equal(DateTime.MinValue, app.GetState("UpdateIgnoreDate", DateTime.MinValue));
             }
         }
 
