@@ -1,15 +1,19 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Cylerio.Support;
 using NORROREX.Library;
 using Xunit;
 
-// The tests change process-wide settings: WebRequest.DefaultWebProxy, ViewState.UseCompression,
-// Parallel.NumberOfParallelTasks.
+// The tests change process-wide settings: WebRequest.DefaultWebProxy,
+// ServicePointManager.ServerCertificateValidationCallback, ViewState.UseCompression, Parallel.NumberOfParallelTasks.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ProofsAndAlgorithms.Tests
@@ -61,9 +65,21 @@ namespace ProofsAndAlgorithms.Tests
 
         public void Dispose()
         {
+            // A state write still running may add a file while the folder is removed.
             Thread.Sleep(200);
-            if (Directory.Exists(Folder))
-                Directory.Delete(Folder, true);
+            Assert.True(Eventually(() =>
+            {
+                try
+                {
+                    if (Directory.Exists(Folder))
+                        Directory.Delete(Folder, true);
+                    return true;
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }));
         }
     }
 
@@ -83,6 +99,41 @@ namespace ProofsAndAlgorithms.Tests
             Assert.True(CylerioRun.Eventually(() => File.Exists(run.StateFile) && new FileInfo(run.StateFile).Length > 0));
             Thread.Sleep(200);
             Assert.Equal(150, run.NewApp().GetState("Zoom", 100));
+        }
+
+        [Fact]
+        public void StateSetFromSeveralThreadsWhileItIsWrittenIsAllKept()
+        {
+            CylerioApplication app = run.NewApp();
+            // Start reads the saved state first, on the UI thread.
+            Assert.False(app.IsActivated);
+            Thread[] threads = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+            {
+                for (int i = 0; i < 1000; i++)
+                    app.SetState(t + "-" + i, i);
+            })).ToArray();
+            foreach (Thread thread in threads)
+                thread.Start();
+            foreach (Thread thread in threads)
+                Assert.True(thread.Join(60000));
+            Assert.All(Enumerable.Range(0, 4000), n => Assert.Equal(n % 1000, app.GetState(n / 1000 + "-" + n % 1000, -1)));
+
+            // A key added while Serialize waits for the state's lock is written with the rest.
+            ViewState state = new ViewState();
+            state.State["Old"] = 1;
+            MemoryStream ms = new MemoryStream();
+            Exception error = null;
+            Thread writer;
+            lock (state)
+            {
+                writer = new Thread(() => { try { ViewState.Serialize(ms, state); } catch (Exception x) { error = x; } });
+                writer.Start();
+                Assert.True(CylerioRun.Eventually(() => writer.ThreadState == System.Threading.ThreadState.WaitSleepJoin));
+                state.State["New"] = 2;
+            }
+            Assert.True(writer.Join(10000));
+            Assert.Null(error);
+            Assert.Equal(2, ViewState.Deserialize(new MemoryStream(ms.ToArray())).State["New"]);
         }
 
         [Fact]
@@ -134,37 +185,82 @@ namespace ProofsAndAlgorithms.Tests
     }
 
     /// <summary>
-    /// Answers, through WebRequest.DefaultWebProxy, the requests meant for the vendor's site.
+    /// Answers, as WebRequest.DefaultWebProxy, the requests meant for the vendor's site: https ones
+    /// through the tunnel they ask for, with a certificate of the test's own that the test trusts.
     /// </summary>
     public class VendorSiteTests : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private static readonly X509Certificate2 certificate = LoadCertificate();
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly IWebProxy savedProxy = WebRequest.DefaultWebProxy;
+        private readonly RemoteCertificateValidationCallback savedValidation = ServicePointManager.ServerCertificateValidationCallback;
         private readonly ManualResetEvent answered = new ManualResetEvent(false);
         private string update;
         private int requests;
 
         public VendorSiteTests()
         {
-            int port = new Random().Next(20000, 40000);
-            listener.Prefixes.Add("http://*:" + port + "/");
             listener.Start();
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port + "/");
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/");
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => cert.GetCertHashString() == certificate.GetCertHashString();
             new Thread(Answer) { IsBackground = true }.Start();
+        }
+
+        private static X509Certificate2 LoadCertificate()
+        {
+            using (Stream pfx = typeof(VendorSiteTests).Assembly.GetManifestResourceStream("vendor.example.pfx"))
+            {
+                byte[] data = new byte[pfx.Length];
+                pfx.Read(data, 0, data.Length);
+                return new X509Certificate2(data, "");
+            }
+        }
+
+        private static string ReadHead(Stream stream)
+        {
+            StringBuilder head = new StringBuilder();
+            int b;
+            while (!head.ToString().EndsWith("\r\n\r\n") && (b = stream.ReadByte()) >= 0)
+                head.Append((char)b);
+            return head.ToString();
+        }
+
+        private static void Write(Stream stream, string text)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            stream.Write(data, 0, data.Length);
         }
 
         private void Answer()
         {
-            while (listener.IsListening)
+            while (true)
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch (Exception) { return; }
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
                 Interlocked.Increment(ref requests);
-                bool known = context.Request.RawUrl == "http://www.vendor.example/update/Cylerio.Test.xml" && update != null;
-                context.Response.StatusCode = known ? 200 : 404;
-                byte[] data = Encoding.UTF8.GetBytes(known ? update : "");
-                context.Response.OutputStream.Write(data, 0, data.Length);
-                context.Response.Close();
+                try
+                {
+                    using (client)
+                    {
+                        Stream stream = client.GetStream();
+                        string request = ReadHead(stream);
+                        if (request.StartsWith("CONNECT www.vendor.example:443 "))
+                        {
+                            Write(stream, "HTTP/1.1 200 Connection established\r\n\r\n");
+                            SslStream tls = new SslStream(stream);
+                            tls.AuthenticateAsServer(certificate);
+                            stream = tls;
+                            request = "https " + ReadHead(stream);
+                        }
+                        bool known = request.StartsWith("https GET /update/Cylerio.Test.xml ") && update != null;
+                        string body = known ? update : "";
+                        Write(stream, "HTTP/1.1 " + (known ? "200 OK" : "404 Not Found") + "\r\nContent-Length: " +
+                                      Encoding.UTF8.GetByteCount(body) + "\r\nConnection: close\r\n\r\n" + body);
+                    }
+                }
+                catch (Exception)
+                {
+                }
                 answered.Set();
             }
         }
@@ -172,7 +268,8 @@ namespace ProofsAndAlgorithms.Tests
         public void Dispose()
         {
             WebRequest.DefaultWebProxy = savedProxy;
-            listener.Close();
+            ServicePointManager.ServerCertificateValidationCallback = savedValidation;
+            listener.Stop();
         }
 
         private static string UpdateXml(string version)

@@ -32,6 +32,7 @@ namespace ProofsAndAlgorithms.Tests
             string cipher = Encryption.Encrypt("secret", "Hello, 3DES!");
             Assert.NotEqual("Hello, 3DES!", cipher);
             Assert.Equal("Hello, 3DES!", Encryption.Decrypt("secret", cipher));
+            Assert.Equal("你好, café", Encryption.Decrypt("secret", Encryption.Encrypt("secret", "你好, café")));
 
             byte[] data = Encoding.UTF8.GetBytes("bytes too");
             byte[] encrypted = Encryption.Encrypt("secret", data);
@@ -309,6 +310,10 @@ namespace ProofsAndAlgorithms.Tests
             Assert.True(((System.Collections.IComparer)bySize).Compare(Rows[0], Rows[1]) < 0);
 
             Assert.Equal("bca", string.Concat(SortUtils.SortedArray(Rows, null).Select(r => r.Name)));
+
+            Row[] unnamed = { new Row { Name = "b" }, new Row(), new Row { Name = "a" }, new Row() };
+            SortUtils.PropertyComparer<Row> byName = new SortUtils.PropertyComparer<Row>("Name");
+            Assert.Equal(new[] { null, null, "a", "b" }, SortUtils.SortedArray(unnamed, byName).Select(r => r.Name));
         }
 
         [Fact]

@@ -73,12 +73,12 @@ namespace Cylerio.Support
             b.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
             SData sdata = new SData();
             
-            sdata.Keys = new string[state.State.Count];
-            sdata.Values = new object[state.State.Count];
-
             int j = 0;
             lock (state)
             {
+                sdata.Keys = new string[state.State.Count];
+                sdata.Values = new object[state.State.Count];
+
                 foreach (String key in state.State.Keys)
                 {
                     sdata.Keys[j] = key;
@@ -183,7 +183,7 @@ namespace Cylerio.Support
 
             WebClient wc = new WebClient();
             wc.DownloadStringCompleted += new DownloadStringCompletedEventHandler(wc_DownloadStringCompleted);
-            wc.DownloadStringAsync(new Uri(@"http://www.vendor.example/update/" + ProductNamespace + @".xml", UriKind.Absolute), verboseNotification);
+            wc.DownloadStringAsync(new Uri(@"https://www.vendor.example/update/" + ProductNamespace + @".xml", UriKind.Absolute), verboseNotification);
         }
 
         void wc_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
@@ -557,13 +557,16 @@ namespace Cylerio.Support
                 LoadState();
             }
 
-            if (state.State.ContainsKey(key))
+            lock (state)
             {
-                state.State[key] = value;
-            }
-            else
-            {
-                state.State.Add(key, value);
+                if (state.State.ContainsKey(key))
+                {
+                    state.State[key] = value;
+                }
+                else
+                {
+                    state.State.Add(key, value);
+                }
             }
 
             SaveState();
@@ -600,7 +603,7 @@ namespace Cylerio.Support
         {
             if (this != null && log != null)
             {
-                if (log.BaseStream.CanWrite)
+                if (log.BaseStream != null && log.BaseStream.CanWrite)
                 {
                     log.WriteLine(DateTime.Now.ToLongTimeString() + " " + message);
                 }
@@ -627,9 +630,10 @@ namespace Cylerio.Support
 
                     lock (state)
                     {
-                        FileStream fs = new FileStream(LocalPath + @"\Settings\" + @"ViewState.bin", FileMode.Create, FileAccess.Write, FileShare.None);
-                        ViewState.Serialize(fs, state);
-                        fs.Close();
+                        using (FileStream fs = new FileStream(LocalPath + @"\Settings\" + @"ViewState.bin", FileMode.Create, FileAccess.Write, FileShare.None))
+                        {
+                            ViewState.Serialize(fs, state);
+                        }
                     }
                 }
             }
@@ -640,7 +644,10 @@ namespace Cylerio.Support
             if (state != null)
             {
                 WriteLog("enqueue " + DateTime.Now);
-                writeQueue.Enqueue(DateTime.Now.ToString());
+                lock (writeQueue)
+                {
+                    writeQueue.Enqueue(DateTime.Now.ToString());
+                }
 
                 BackgroundWorker bw = new BackgroundWorker();
                 bw.DoWork += new DoWorkEventHandler(bw_DoWork);

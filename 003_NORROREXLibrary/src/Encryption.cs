@@ -68,7 +68,7 @@ namespace NORROREX.Library
         public static string Encrypt(string key, string data)
         {
             TripleDES des = CreateTripleDES(key);
-            byte[] inputByteArray = StringToBytes(data);//得到需要加密的字节数组
+            byte[] inputByteArray = Encoding.UTF8.GetBytes(data);//得到需要加密的字节数组
             ICryptoTransform desEncrypt = des.CreateEncryptor();
             byte[] cipherTextBytes = desEncrypt.TransformFinalBlock(inputByteArray, 0, inputByteArray.Length);
             string cipherText = BytesToString(cipherTextBytes);
@@ -87,7 +87,7 @@ namespace NORROREX.Library
             TripleDES des = CreateTripleDES(key);
             ICryptoTransform desDecrypt = des.CreateDecryptor();
             byte[] plainTextBytes = desDecrypt.TransformFinalBlock(cipherTextBytes, 0, cipherTextBytes.Length);
-            string plainText = BytesToString(plainTextBytes);
+            string plainText = Encoding.UTF8.GetString(plainTextBytes);
             return plainText;
         }
 

@@ -123,7 +123,8 @@ namespace NORROREX.Library
             // into the pinned array until it is gone.
             mBitmap.Dispose();
             mBuffer = null;
-            mHandle.Free();
+            if (mHandle.IsAllocated)
+                mHandle.Free();
         }
         /// <summary>
         /// Get a pixel from the surface with bounds checking

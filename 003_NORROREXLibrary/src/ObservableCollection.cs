@@ -106,6 +106,10 @@ namespace NORROREX.Library
         {
             CheckReentrancy();
             bool result = InnerCollection.Remove(item);
+            if (!result)
+            {
+                return false;
+            }
             OnPropertyChanged(CountString);
             OnPropertyChanged(IndexerName);
             OnCollectionChanged(NotifyCollectionChangedAction.Remove, item);

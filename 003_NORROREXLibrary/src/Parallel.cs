@@ -143,6 +143,7 @@ namespace NORROREX.Library
             {
                 thread.Join();
             }
+            loop.Dispose();
         }
 
         /// <summary>

@@ -47,7 +47,11 @@ namespace NORROREX.Library
 				    x = y;
 				    y = t;
 			    }
-			    return ((System.IComparable)x.GetType().GetProperty(this.PropertyName).GetValue(x, this.PropertyIndexers)).CompareTo(y.GetType().GetProperty(this.PropertyName).GetValue(y, this.PropertyIndexers));
+			    object value = x.GetType().GetProperty(this.PropertyName).GetValue(x, this.PropertyIndexers);
+			    object other = y.GetType().GetProperty(this.PropertyName).GetValue(y, this.PropertyIndexers);
+			    //空值排在最前
+			    if (value == null) return (other == null) ? 0 : -1;
+			    return ((System.IComparable)value).CompareTo(other);
 		    }
 
 		    public int Compare(object x, object y) {
@@ -57,7 +61,11 @@ namespace NORROREX.Library
 				    x = y;
 				    y = t;
 			    }
-			    return ((System.IComparable)x.GetType().GetProperty(this.PropertyName).GetValue(x, this.PropertyIndexers)).CompareTo(y.GetType().GetProperty(this.PropertyName).GetValue(y, this.PropertyIndexers));
+			    object value = x.GetType().GetProperty(this.PropertyName).GetValue(x, this.PropertyIndexers);
+			    object other = y.GetType().GetProperty(this.PropertyName).GetValue(y, this.PropertyIndexers);
+			    //空值排在最前
+			    if (value == null) return (other == null) ? 0 : -1;
+			    return ((System.IComparable)value).CompareTo(other);
 		    }
 	    }
         
