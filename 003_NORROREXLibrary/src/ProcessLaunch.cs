@@ -33,9 +33,7 @@ namespace NORROREX.Library
             // program.
             psi.UseShellExecute = true;
 
-            Process p = Process.Start(psi);
-
-            return p;
+            return Process.Start(psi);
         }
 
         /// <summary>
@@ -47,9 +45,7 @@ namespace NORROREX.Library
             ProcessStartInfo psi = new ProcessStartInfo(path, args);
             psi.UseShellExecute = true;
 
-            Process p = Process.Start(psi);
-
-            return p;
+            return Process.Start(psi);
         }
 
         /// <summary>
@@ -61,8 +57,7 @@ namespace NORROREX.Library
         {
             // This changes the caller's ProcessStartInfo object.
             psi.UseShellExecute = true;
-            Process p = Process.Start(psi);
-            return p;
+            return Process.Start(psi);
         }
 
     }
