@@ -601,7 +601,7 @@ namespace Cylerio.Support
 
         public void WriteLog(string message)
         {
-            if (this != null && log != null)
+            if (log != null)
             {
                 if (log.BaseStream != null && log.BaseStream.CanWrite)
                 {
