@@ -49,9 +49,7 @@ namespace NORROREX.Library
 			    }
 			    object value = x.GetType().GetProperty(this.PropertyName).GetValue(x, this.PropertyIndexers);
 			    object other = y.GetType().GetProperty(this.PropertyName).GetValue(y, this.PropertyIndexers);
-			    //空值排在最前
-			    if (value == null) return (other == null) ? 0 : -1;
-			    return ((System.IComparable)value).CompareTo(other);
+			    return CompareValues(value, other);
 		    }
 
 		    public int Compare(object x, object y) {
@@ -63,6 +61,10 @@ namespace NORROREX.Library
 			    }
 			    object value = x.GetType().GetProperty(this.PropertyName).GetValue(x, this.PropertyIndexers);
 			    object other = y.GetType().GetProperty(this.PropertyName).GetValue(y, this.PropertyIndexers);
+			    return CompareValues(value, other);
+		    }
+
+		    private static int CompareValues(object value, object other) {
 			    //空值排在最前
 			    if (value == null) return (other == null) ? 0 : -1;
 			    return ((System.IComparable)value).CompareTo(other);
